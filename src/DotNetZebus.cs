@@ -26,16 +26,15 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         public DotNetZebusDataHandlerDelegate DotNetZebusDataHandlerDelegateFunction;
 
         /// <summary>
-        /// Nothing in this class assigns this queue, so the queue calls only act on it when it is
-        /// non-null and enqueueing reads it directly.
+        /// Made and opened by the constructor for the QUEUED type only, so the queue calls act on
+        /// it when it is non-null; only the queued path enqueues.
         /// </summary>
         private ZeusQueue m_DataQueue;
         
         private string m_priv_strDotNetZebusName;
         private string m_priv_strQueueName;
         /// <summary>
-        /// The constructor never assigns this field, so it stays at the enum's default value, and
-        /// Connect chooses the queued or the direct path by that value.
+        /// Set by the constructor; Connect chooses the queued or the direct path by this value.
         /// </summary>
         private ZEBUS_CONNECTOR_TYPE m_priv_eZebusConnectorType;
         private ZebusConnector oZebusConnector;
@@ -140,7 +139,13 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             this.m_priv_bLoggerOn = false;
             this.m_priv_strDotNetZebusName = strDotNetZebusName;
             this.m_priv_strQueueName = strQueueName;
+            this.m_priv_eZebusConnectorType = eZebusConnectorType;
             this.m_priv_oASCIIEncoder = new System.Text.ASCIIEncoding();
+            if (ZEBUS_CONNECTOR_TYPE.QUEUED == eZebusConnectorType)
+            {
+                m_DataQueue = ZeusQueue.GetQueue(strQueueName, DequeuedData);
+                m_DataQueue.Open();
+            }
         }
 
         /// <summary>
