@@ -179,6 +179,13 @@ static void add_peer(zebus *z, int fd)
     pthread_mutex_unlock(&z->lock);
 }
 
+static void free_peer(peer *p)
+{
+    close(p->fd);
+    free(p->buf);
+    free(p);
+}
+
 static peer *find_peer(zebus *z, void *handle)
 {
     peer *p;
@@ -250,18 +257,14 @@ static void *run(void *arg)
                     ;
                 *pp = peers[i]->next;
                 pthread_mutex_unlock(&z->lock);
-                close(peers[i]->fd);
-                free(peers[i]->buf);
-                free(peers[i]);
+                free_peer(peers[i]);
             }
         }
     }
     while ((p = z->peers))
     {
         z->peers = p->next;
-        close(p->fd);
-        free(p->buf);
-        free(p);
+        free_peer(p);
     }
     if (z->listen_fd >= 0)
         close(z->listen_fd);

@@ -239,18 +239,15 @@ public class ZeBusTests
     {
         string l_Ini = LoopbackIni(FreePort());
         Inbox l_ServerInbox = new(), l_ClientInbox = new(), l_Read = new(), l_Written = new();
-        ZebusConnector.CallbackAsynchReadDelegate l_OnRead = (buffer, len, handle) =>
+        ZebusConnector.CallbackAsynchReadDelegate RecordInto(Inbox inbox) => (buffer, len, handle) =>
         {
             byte[] l_Bytes = new byte[len];
             Marshal.Copy(buffer, l_Bytes, 0, (int)len);
-            l_Read.Add(l_Bytes, handle);
+            inbox.Add(l_Bytes, handle);
             return (int)len;
         };
-        ZebusConnector.CallbackAsynchReadDelegate l_OnWrite = (buffer, len, handle) =>
-        {
-            l_Written.Add(Encoding.ASCII.GetBytes(Marshal.PtrToStringAnsi(buffer, (int)len)), handle);
-            return (int)len;
-        };
+        var l_OnRead = RecordInto(l_Read);
+        var l_OnWrite = RecordInto(l_Written);
         var l_Server = Open(l_Ini, "Server", l_ServerInbox);
         var l_Client = Open(l_Ini, "Client", l_ClientInbox);
 
