@@ -26,8 +26,9 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         public DotNetZebusDataHandlerDelegate DotNetZebusDataHandlerDelegateFunction;
 
         /// <summary>
-        /// Made and opened by the constructor for the QUEUED type only, so the queue calls act on
-        /// it when it is non-null; only the queued path enqueues.
+        /// Made and opened by the constructor for the QUEUED type only, and opened again by each
+        /// successful Connect, so the queue calls act on it when it is non-null; only the queued
+        /// path enqueues.
         /// </summary>
         private ZeusQueue m_DataQueue;
         
@@ -252,8 +253,12 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             if (!l_bRetVal)
             {
                 // On failure the queue is closed so that no dispatch thread stays open for a bus
-                // that never connected.
+                // that never connected; a later successful Connect opens it again.
                 StopQueueThread();
+            }
+            else
+            {
+                StartQueueThread();
             }
             this.m_priv_bIsConnected = l_bRetVal;
             return l_bRetVal;
@@ -287,6 +292,10 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             if (!l_bRetVal)
             {
                 StopQueueThread();
+            }
+            else
+            {
+                StartQueueThread();
             }
             this.m_priv_bIsConnected = l_bRetVal;
             return l_bRetVal;

@@ -133,6 +133,13 @@ public class ZeBusTests
 
         l_Client.Disconnect();
         l_Server.Disconnect();
+        Assert.True(l_Server.Connect(l_Ini, "Server"));
+        Assert.True(l_Client.Connect(l_Ini, "Client"));
+        l_Client.WriteAll("after reconnect");
+        Assert.Equal("after reconnect", l_ServerInbox.Take().Text);
+
+        l_Client.Disconnect();
+        l_Server.Disconnect();
     }
 
     [Fact]
