@@ -241,8 +241,10 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
                 this.LoggerOn = false;
             }
 
-            // Each Connect builds a new connector; any earlier one is not disconnected here and is
-            // left to its own finalizer.
+            // Each Connect builds a new connector; any earlier one is disconnected first, so that
+            // its connections are not left open until its finalizer runs.
+            if (null != oZebusConnector)
+                oZebusConnector.Disconnect();
             oZebusConnector = new ZebusConnector();
             if (ZEBUS_CONNECTOR_TYPE.QUEUED == m_priv_eZebusConnectorType)
                 oZebusConnector.ZebusDataHandlerDelegateFunction = new ZebusConnector.ZebusDataHandlerDelegate(ReceiveAndEnqueueData);
@@ -282,6 +284,8 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         {
             bool l_bRetVal = false;
 
+            if (null != oZebusConnector)
+                oZebusConnector.Disconnect();
             oZebusConnector = new ZebusConnector();
             if (ZEBUS_CONNECTOR_TYPE.QUEUED == m_priv_eZebusConnectorType)
                 oZebusConnector.ZebusDataHandlerDelegateFunction = new ZebusConnector.ZebusDataHandlerDelegate(ReceiveAndEnqueueData);

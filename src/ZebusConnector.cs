@@ -106,6 +106,8 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         public bool Connect(string strINIFileName, string strSectionName, Int32 iPurgeQueue)
         {
             bool l_bRetVal = false;
+            // An instance from an earlier Connect is disconnected first, so it is not left running.
+            Disconnect();
             // A fresh 2048-character buffer is used on each connect for the native library to
             // write its connection description into.
             m_priv_strConnectionConfige = new StringBuilder(2048);
@@ -119,6 +121,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         public bool Connect(string strINIFileName, string strSectionName, string strMCSectionName, Int32 iPurgeQueue)
         {
             bool l_bRetVal = false;
+            Disconnect();
             m_priv_strConnectionConfige = new StringBuilder(2048);
             m_priv_poZebus = ZeBus_PInvoke.createZebusInstance(strINIFileName, strSectionName, this.m_privFunctionPointer, m_priv_strConnectionConfige, iPurgeQueue, strMCSectionName);
             l_bRetVal = (IntPtr.Zero != m_priv_poZebus ? true : false);
@@ -129,6 +132,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
         public bool Connect(tagZMIR_ConfigData otagZMIR_ConfigData, int iPurgeQueue)
         {
             bool l_bRetVal = false;
+            Disconnect();
             m_priv_strConnectionConfige = new StringBuilder(2048);
             m_priv_poZebus = ZeBus_PInvoke.createZebusInstance(otagZMIR_ConfigData, this.m_privFunctionPointer, m_priv_strConnectionConfige, iPurgeQueue);
             l_bRetVal = (IntPtr.Zero != m_priv_poZebus ? true : false);
