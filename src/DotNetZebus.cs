@@ -255,8 +255,14 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             if (!l_bRetVal)
             {
                 // On failure the queue is closed so that no dispatch thread stays open for a bus
-                // that never connected; a later successful Connect opens it again.
+                // that never connected; a later successful Connect opens it again. So is the log
+                // file that LOGGER opened, since Disconnect skips a bus that is not connected.
                 StopQueueThread();
+                if (null != m_priv_oLogWriter)
+                {
+                    m_priv_oLogWriter.Close();
+                    m_priv_oLogWriter = null;
+                }
             }
             else
             {
