@@ -90,9 +90,9 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
                                 // name and day, e.g. name "Bus1" on 5 March 2024 gives
                                 // "Logs\Bus1_2024_03_5.log". The day is not zero-padded.
                                 string l_strLogFileName = string.Format("Logs\\{0}_{1}.log", m_priv_strDotNetZebusName, System.DateTime.Now.ToString("yyyy_MM_d"));
-                                // A new StreamWriter replaces an existing file of the same name
-                                // rather than appending to it.
-                                m_priv_oLogWriter = new StreamWriter(l_strLogFileName);
+                                // The writer appends to an existing file of the same name, so a
+                                // reconnect on the same day keeps the earlier traffic.
+                                m_priv_oLogWriter = new StreamWriter(l_strLogFileName, true);
                             }
                             catch (Exception)
                             {
