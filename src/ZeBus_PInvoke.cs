@@ -123,7 +123,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
 		    stZMIR_ConfigData.m_eImplementationType	        = (IMPLEMENTATION_TYPE) ZeBusConfigfile.GetInt16(strSectionName,"IMPL_TYPE", 1);//SYNCH
 		    stZMIR_ConfigData.m_ePipeType		            = (PIPE_TYPE) ZeBusConfigfile.GetInt16(strSectionName,"PIPE_TYPE", 1);//SPIPE
 		    // A missing PORT gives 0.
-		    stZMIR_ConfigData.m_iPortNo		                = ZeBusConfigfile.GetInt32(strSectionName,"PORT", 000);
+		    stZMIR_ConfigData.m_iPortNo		                = ZeBusConfigfile.GetInt32(strSectionName,"PORT", 0);
 
             // Server and multicast addresses default to the same group address, while the source
             // address defaults to localhost. The parameterless GetConfigData below swaps the

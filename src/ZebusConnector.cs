@@ -113,7 +113,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             m_priv_strConnectionConfige = new StringBuilder(2048);
             m_priv_poZebus = ZeBus_PInvoke.createZebusInstance(strINIFileName, strSectionName, this.m_privFunctionPointer, m_priv_strConnectionConfige, iPurgeQueue, null);
             // A null instance pointer is the only failure signal from native creation.
-            l_bRetVal = (IntPtr.Zero != m_priv_poZebus ? true : false);
+            l_bRetVal = IntPtr.Zero != m_priv_poZebus;
             this.m_priv_bIsConnected = l_bRetVal;
             return l_bRetVal;
         }
@@ -124,7 +124,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             Disconnect();
             m_priv_strConnectionConfige = new StringBuilder(2048);
             m_priv_poZebus = ZeBus_PInvoke.createZebusInstance(strINIFileName, strSectionName, this.m_privFunctionPointer, m_priv_strConnectionConfige, iPurgeQueue, strMCSectionName);
-            l_bRetVal = (IntPtr.Zero != m_priv_poZebus ? true : false);
+            l_bRetVal = IntPtr.Zero != m_priv_poZebus;
             this.m_priv_bIsConnected = l_bRetVal;
             return l_bRetVal;
         }
@@ -135,7 +135,7 @@ namespace RENBEMEX.Zeus.ZeBusWrapper
             Disconnect();
             m_priv_strConnectionConfige = new StringBuilder(2048);
             m_priv_poZebus = ZeBus_PInvoke.createZebusInstance(otagZMIR_ConfigData, this.m_privFunctionPointer, m_priv_strConnectionConfige, iPurgeQueue);
-            l_bRetVal = (IntPtr.Zero != m_priv_poZebus ? true : false);
+            l_bRetVal = IntPtr.Zero != m_priv_poZebus;
             this.m_priv_bIsConnected = l_bRetVal;
             return l_bRetVal;
         }
